@@ -603,6 +603,11 @@ namespace com.dormetro.Presenter.CameraKit
             VideoProcAmpSetValue(VideoProcAmpProperty.WhiteBalance, value);
             return CommendReturnValue.Succeeded;
         }
+
+        public override CommendReturnValue getWhiteBalance(out Int16 value, PropertyValueType type)
+        {
+            return getAdjust_MiddleInterface(VideoProcAmpProperty.WhiteBalance, out value, type);
+        }
         /// <summary>
         /// The Get after Set only refreshes hr; the value it reads is discarded.
         /// </summary>
