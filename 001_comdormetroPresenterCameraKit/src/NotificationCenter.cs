@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace com.dormetro.Presenter.ToolKit
 {
@@ -12,7 +11,7 @@ namespace com.dormetro.Presenter.ToolKit
         public delegate void NotificationHandler(String name, object sender, object userInfo);
 
         private static readonly NotificationCenter m_DefaultCenter = new NotificationCenter();
-        private readonly Dictionary<string, List<NotificationHandler>> m_Observers = new Dictionary<string, List<NotificationHandler>>();
+        private readonly ObserverTable<string, NotificationHandler> m_Observers = new ObserverTable<string, NotificationHandler>();
 
         public static NotificationCenter defaultCenter
         {
@@ -21,43 +20,17 @@ namespace com.dormetro.Presenter.ToolKit
 
         public void addNotificationObserver(String name, NotificationHandler handler)
         {
-            lock (m_Observers)
-            {
-                List<NotificationHandler> handlers;
-                if (!m_Observers.TryGetValue(name, out handlers))
-                {
-                    handlers = new List<NotificationHandler>();
-                    m_Observers.Add(name, handlers);
-                }
-                handlers.Add(handler);
-            }
+            m_Observers.add(name, handler);
         }
 
         public void removeNotificationObserver(String name, NotificationHandler handler)
         {
-            lock (m_Observers)
-            {
-                List<NotificationHandler> handlers;
-                if (m_Observers.TryGetValue(name, out handlers))
-                {
-                    handlers.Remove(handler);
-                }
-            }
+            m_Observers.remove(name, handler);
         }
 
         public void postNotification(String name, object sender, object userInfo)
         {
-            NotificationHandler[] handlers;
-            lock (m_Observers)
-            {
-                List<NotificationHandler> list;
-                if (!m_Observers.TryGetValue(name, out list))
-                {
-                    return;
-                }
-                handlers = list.ToArray();
-            }
-            foreach (NotificationHandler handler in handlers)
+            foreach (NotificationHandler handler in m_Observers.observersOf(name))
             {
                 handler(name, sender, userInfo);
             }

@@ -35,6 +35,7 @@ namespace DirectShowLib
     {
         public static readonly Guid MJPG = FourCC("MJPG");
         public static readonly Guid YUY2 = FourCC("YUY2");
+        public static readonly Guid RGB32 = Guid.NewGuid();
 
         /// <summary>
         /// A FourCC subtype is the code in the first four bytes of the base media Guid.
@@ -291,11 +292,6 @@ namespace DirectShowLib
     {
     }
 
-    public interface IFilterGraph2
-    {
-        int AddSourceFilterForMoniker(VirtualCaptureDevice moniker, object bindContext, string filterName, out IBaseFilter filter);
-    }
-
     public interface IAMStreamConfig
     {
         int GetFormat(out AMMediaType mediaType);
@@ -316,23 +312,6 @@ namespace DirectShowLib
         int GetRange(CameraControlProperty property, out int min, out int max, out int steppingDelta, out int defaultValue, out CameraControlFlags capsFlags);
         int Set(CameraControlProperty property, int value, CameraControlFlags flags);
         int Get(CameraControlProperty property, out int value, out CameraControlFlags flags);
-    }
-
-    public interface ISampleGrabber
-    {
-        int GetConnectedMediaType(AMMediaType mediaType);
-    }
-
-    public class FilterGraph : IFilterGraph2
-    {
-        public int AddSourceFilterForMoniker(VirtualCaptureDevice moniker, object bindContext, string filterName, out IBaseFilter filter)
-        {
-            filter = null;
-            if (moniker == null || !moniker.IsPlugged)
-                return DsError.E_DEVICE_NOT_CONNECTED;
-            filter = new CaptureFilter(moniker);
-            return 0;
-        }
     }
 
     /// <summary>

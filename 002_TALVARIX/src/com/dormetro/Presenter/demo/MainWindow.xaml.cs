@@ -48,7 +48,7 @@ namespace com.dormetro.Presenter.demo {
 			NotificationCenter.defaultCenter.addNotificationObserver("HID_C_AF",camera_focus_mode);
 			NotificationCenter.defaultCenter.addNotificationObserver("CAMERA_EXPOSURE_CHANGE",camera_exposure_value);
 			this.cameraManager = CameraManager.sharedManager;
-			this.cameraManager.startMonitor(((bool)false), ((bool)false));
+			this.cameraManager.startMonitor(((bool)false));
 			cameraListComboBox.ItemsSource = this.cameraManager.cameras;
 
 			this.cb_streamObserverEX = new CameraKit.StreamProxy.StreamObserverEX(this.update_ucCameraModeImageEX);
@@ -180,7 +180,7 @@ namespace com.dormetro.Presenter.demo {
 				// setCameraResolution, so picking a camera always applies its first listed format.
 				this.resolutionList.SelectedIndex = 0;
 
-				if (camera.hasCapability(Camera.Capability.WHITE_BALANCE))
+				if (camera.hasCapability(Camera.Capability.WhiteBalance))
 				{
 					this.autoWhitebalanceSubmenu.Visibility = Visibility.Visible;
 				}
@@ -195,7 +195,7 @@ namespace com.dormetro.Presenter.demo {
 				string fw_ver = "";
 				camera.getFirmwareVersion(out fw_ver);
 				this.firmwareVerLabel.Content = fw_ver;
-				AdjustCamera_GetCurrent(Camera.PropertyValueType.PVT_DEFAULT);
+				AdjustCamera_GetCurrent(Camera.PropertyValueType.Default);
 				this.previousSelectedCamera = camera;
 			}
 		}
@@ -205,8 +205,7 @@ namespace com.dormetro.Presenter.demo {
 			// empty catch swallows that and any device error, so the button then does nothing.
 			try
 			{
-				(cameraListComboBox.SelectedItem as Camera).setAutoFocus(true);
-				(cameraListComboBox.SelectedItem as Camera).setFocus((short)0);
+				(cameraListComboBox.SelectedItem as Camera).setFocus(false, (short)0);
 				(cameraListComboBox.SelectedItem as Camera).startFocus();
 			}
 			catch(Exception)
@@ -312,8 +311,7 @@ namespace com.dormetro.Presenter.demo {
 		{
 			try
 			{
-				(cameraListComboBox.SelectedItem as Camera).setAutoFocus(false);
-				(cameraListComboBox.SelectedItem as Camera).setFocus((short)e.NewValue);
+				(cameraListComboBox.SelectedItem as Camera).setFocus(true, (short)e.NewValue);
 			}
 			catch(Exception)
 			{
@@ -389,8 +387,8 @@ namespace com.dormetro.Presenter.demo {
 			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getBrightness(out value, wantType);
 			short min;
 			short max;
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getBrightness(out max, Camera.PropertyValueType.PVT_MAX);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getBrightness(out min, Camera.PropertyValueType.PVT_MIN);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getBrightness(out max, Camera.PropertyValueType.Maximum);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getBrightness(out min, Camera.PropertyValueType.Minimum);
 			// Maximum and Minimum are set before Value so the new value is not clamped to the old
 			// range.
 			brightnessSlider.Maximum = max;
@@ -405,36 +403,36 @@ namespace com.dormetro.Presenter.demo {
 			}
 
 			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getContrast(out value, wantType);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getContrast(out max, Camera.PropertyValueType.PVT_MAX);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getContrast(out min, Camera.PropertyValueType.PVT_MIN);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getContrast(out max, Camera.PropertyValueType.Maximum);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getContrast(out min, Camera.PropertyValueType.Minimum);
 			contrastSlider.Maximum = max;
 			contrastSlider.Minimum = min;
 			contrastSlider.Value = value;
 
 			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getGamma(out value, wantType);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getGamma(out max, Camera.PropertyValueType.PVT_MAX);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getGamma(out min, Camera.PropertyValueType.PVT_MIN);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getGamma(out max, Camera.PropertyValueType.Maximum);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getGamma(out min, Camera.PropertyValueType.Minimum);
 			gammaSlider.Maximum = max;
 			gammaSlider.Minimum = min;
 			gammaSlider.Value = value;
 
 			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getHue(out value, wantType);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getHue(out max, Camera.PropertyValueType.PVT_MAX);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getHue(out min, Camera.PropertyValueType.PVT_MIN);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getHue(out max, Camera.PropertyValueType.Maximum);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getHue(out min, Camera.PropertyValueType.Minimum);
 			hueSlider.Maximum = max;
 			hueSlider.Minimum = min;
 			hueSlider.Value = value;
 
 			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getSaturation(out value, wantType);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getSaturation(out max, Camera.PropertyValueType.PVT_MAX);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getSaturation(out min, Camera.PropertyValueType.PVT_MIN);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getSaturation(out max, Camera.PropertyValueType.Maximum);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getSaturation(out min, Camera.PropertyValueType.Minimum);
 			saturationSlider.Maximum = max;
 			saturationSlider.Minimum = min;
 			saturationSlider.Value = value;
 
 			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getSharpness(out value, wantType);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getSharpness(out max, Camera.PropertyValueType.PVT_MAX);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getSharpness(out min, Camera.PropertyValueType.PVT_MIN);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getSharpness(out max, Camera.PropertyValueType.Maximum);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getSharpness(out min, Camera.PropertyValueType.Minimum);
 			sharpnessSlider.Maximum = max;
 			sharpnessSlider.Minimum = min;
 			sharpnessSlider.Value = value;
@@ -444,15 +442,15 @@ namespace com.dormetro.Presenter.demo {
 
 			// Only the focus range is read; the manual focus slider's current value is left as it
 			// is.
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getFocus(out max_focus, Camera.PropertyValueType.PVT_MAX);
-			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getFocus(out min_focus, Camera.PropertyValueType.PVT_MIN);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getFocus(out max_focus, Camera.PropertyValueType.Maximum);
+			CameraManager.sharedManager.cameras[cameraListComboBox.SelectedIndex].getFocus(out min_focus, Camera.PropertyValueType.Minimum);
 			//manual focus
 			manualFocusSubmenu.Maximum = max_focus;
 			manualFocusSubmenu.Minimum = min_focus;
 		}
 		private void reset_uvc_adjustment_Click(object sender, RoutedEventArgs e)
 		{
-			AdjustCamera_GetCurrent(Camera.PropertyValueType.PVT_DEFAULT);
+			AdjustCamera_GetCurrent(Camera.PropertyValueType.Default);
 		}
 
 		private void buttonSnapShot_Click(object sender, RoutedEventArgs e) {
