@@ -77,6 +77,7 @@ namespace com.dormetro.Presenter.CameraKit
                 if (response == null)
                     return false;
 
+                using (response)
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     return true;
@@ -108,6 +109,7 @@ namespace com.dormetro.Presenter.CameraKit
                 if (response == null)
                     return false;
 
+                using (response)
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     return true;

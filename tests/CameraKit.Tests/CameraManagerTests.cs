@@ -1,5 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using com.dormetro.Presenter.CameraKit;
 using com.dormetro.Presenter.ToolKit;
 using Xunit;
@@ -38,6 +42,71 @@ namespace CameraKit.Tests
             NotificationCenter.defaultCenter.postNotification("TestNote", this, 4);
 
             Assert.Equal(new[] { "first 1", "second 1", "second 3" }, calls);
+        }
+
+        private static string Run(string file, string arguments)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, file + " " + arguments + ": " + output);
+                return output;
+            }
+        }
+
+        /// <summary>
+        /// A Wi-Fi interface (one end of a veth pair) whose gateway is the camera stand-in, run in
+        /// a network namespace of its own; needs root and iproute2.
+        /// </summary>
+        [Fact]
+        public void AWifiGatewayCameraIsAttachedByProfileAndDroppedWhenWifiGoesDown()
+        {
+            const string camera = "10.254.77.1";
+            Assert.Contains(" via ", Run("ip", "route get " + camera));
+            CameraManager manager = Rig.Manager;
+            MethodInfo scan = typeof(CameraManager).GetMethod("ScanIPCamera", BindingFlags.Instance | BindingFlags.NonPublic);
+            Process server = null;
+            manager.refreshScanNetCameraTimerState(false);
+            try
+            {
+                Run("ip", "netns add dmcam");
+                Run("ip", "link add dmwifi0 type veth peer name cam0 netns dmcam");
+                Run("ip", "addr add 10.254.77.2/30 dev dmwifi0");
+                Run("ip", "link set dmwifi0 up");
+                Run("ip", "-n dmcam addr add " + camera + "/30 dev cam0");
+                Run("ip", "-n dmcam link set cam0 up");
+                Run("ip", "route add 198.51.100.0/24 via " + camera + " dev dmwifi0");
+                Assert.Contains("dev dmwifi0", Run("ip", "route get " + camera));
+                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NetCameraServer.exe");
+                server = Process.Start(new ProcessStartInfo("ip", "netns exec dmcam mono " + exe + " --type iZiggi --address " + camera + " --port 80 --account admin --password secret --resolutions 1024x768@30")
+                    { UseShellExecute = false, RedirectStandardOutput = true });
+                Assert.StartsWith("listening", server.StandardOutput.ReadLine());
+
+                using (Recorder recorder = new Recorder(CameraManager.Notification.DeviceAttached, CameraManager.Notification.DeviceDetached))
+                {
+                    Environment.SetEnvironmentVariable("NATIVEWIFI_INTERFACES", "dmwifi0=iZiggi");
+                    scan.Invoke(manager, null);
+                    scan.Invoke(manager, null);
+                    NetCamera netCamera = (NetCamera)manager.cameras.Single(c => c.CameraInstanceName == "iZiggi #1");
+                    Assert.Equal(CameraManager.NetCameraType.IZiggi, netCamera.NetCameraType);
+                    Assert.Equal(camera, netCamera.GatewayPath);
+
+                    Environment.SetEnvironmentVariable("NATIVEWIFI_INTERFACES", null);
+                    scan.Invoke(manager, null);
+                    Assert.DoesNotContain(netCamera, manager.cameras);
+                    Assert.Equal(new[] { "DeviceAttached", "DeviceDetached" }, recorder.Posts.Select(p => p.Item1));
+                    Assert.All(recorder.Posts, p => Assert.Same(netCamera, p.Item3));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NATIVEWIFI_INTERFACES", null);
+                if (server != null)
+                    server.Kill();
+                Process.Start("ip", "netns del dmcam").WaitForExit();
+                manager.refreshScanNetCameraTimerState(true);
+            }
         }
     }
 }

@@ -11,7 +11,8 @@ using Xunit;
 namespace CameraKit.Tests
 {
     /// <summary>
-    /// Plugs the virtual devices once and starts the camera monitor on them, as the program does.
+    /// Plugs the virtual devices once and starts the camera monitor on them, as the program does;
+    /// Attached holds what the monitor's start posted.
     /// </summary>
     public static class Rig
     {
@@ -44,8 +45,15 @@ namespace CameraKit.Tests
             foreach (string path in paths)
                 VirtualCaptureDevice.Plug("USB Video Device", path, Modes);
             VirtualCaptureDevice.Plug("USB Video Device", PathOf("vid_1778&pid_0205", "7&noformats"));
-            NotificationCenter.defaultCenter.addNotificationObserver(CameraManager.Notification.DeviceAttached, (name, sender, camera) => Attached.Add(camera));
+            NotificationCenter.NotificationHandler record = (name, sender, camera) => Attached.Add(camera);
+            NotificationCenter.defaultCenter.addNotificationObserver(CameraManager.Notification.DeviceAttached, record);
             CameraManager.sharedManager.startMonitor(false);
+            NotificationCenter.defaultCenter.removeNotificationObserver(CameraManager.Notification.DeviceAttached, record);
+        }
+
+        public static CameraManager Manager
+        {
+            get { return CameraManager.sharedManager; }
         }
 
         public static DsDevice Device(string instance)
