@@ -1,6 +1,6 @@
 // Stand-in for WMI's System.Management (a Windows host service). Mono's own assembly throws
 // NotImplementedException from Start and from its finalizer, which ends the process. This one
-// keeps the query and a started state; no device events are raised here.
+// takes the query and starts and stops; no device events are raised here.
 namespace System.Management
 {
     public class EventArrivedEventArgs : EventArgs
@@ -25,18 +25,14 @@ namespace System.Management
 
         public WqlEventQuery Query { get; set; }
 
-        public bool IsStarted { get; private set; }
-
         public void Start()
         {
             if (Query == null)
                 throw new InvalidOperationException("No event query is set.");
-            IsStarted = true;
         }
 
         public void Stop()
         {
-            IsStarted = false;
         }
     }
 }

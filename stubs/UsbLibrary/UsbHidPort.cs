@@ -31,8 +31,6 @@ namespace UsbLibrary
         private readonly List<byte[]> m_Received = new List<byte[]>();
         private byte m_Reply;
 
-        public string VideoDevPath { get; private set; }
-
         public static SpecifiedDevice FindSpecifiedDevice(int vendorId, int productId, string videoDevPath)
         {
             if (vendorId != DORMETROVendorId || productId == 0 || videoDevPath == null)
@@ -42,7 +40,7 @@ namespace UsbLibrary
                 SpecifiedDevice device;
                 if (!s_Devices.TryGetValue(videoDevPath, out device))
                 {
-                    device = new SpecifiedDevice { VideoDevPath = videoDevPath };
+                    device = new SpecifiedDevice();
                     s_Devices.Add(videoDevPath, device);
                 }
                 return device;
