@@ -395,9 +395,9 @@ namespace com.dormetro.Presenter.CameraKit
                                         {
                                             VideoResolutionFormat top = allResolutionList[0];
                                             allResolutionList.RemoveAt(0);
-                                            for (int i = 0; i < allResolutionList.Count; i++)
+                                            for (int i = 0; i <= allResolutionList.Count; i++)
                                             {
-                                                if (allResolutionList[i].width > top.width)
+                                                if (i == allResolutionList.Count || allResolutionList[i].width > top.width)
                                                 {
                                                     allResolutionList.Insert(i, top);
                                                     break;

@@ -21,11 +21,13 @@ namespace CameraKit.Tests
             return port;
         }
 
-        private static NetCameraServer.NetCameraServer Serve(string type, out string gatewayPath)
+        private static NetCameraServer.NetCameraServer Serve(string type, out string gatewayPath, params string[] resolutions)
         {
             int port = FreePort();
             gatewayPath = "127.0.0.1:" + port;
-            NetCameraServer.NetCameraServer server = new NetCameraServer.NetCameraServer(type, "127.0.0.1", port, "admin", "secret", "640x480@30", "1024x768@30", "1920x1080@15");
+            if (resolutions.Length == 0)
+                resolutions = new[] { "640x480@30", "1024x768@30", "1920x1080@15" };
+            NetCameraServer.NetCameraServer server = new NetCameraServer.NetCameraServer(type, "127.0.0.1", port, "admin", "secret", resolutions);
             server.Start();
             return server;
         }
@@ -53,11 +55,13 @@ namespace CameraKit.Tests
         [Fact]
         public void LoginGivesTheResolutionsAndARefusedLoginPostsWifiLogin()
         {
-            string gatewayPath;
+            string gatewayPath, widestFirstPath;
             using (Serve("iZiggi", out gatewayPath))
             using (Recorder recorder = new Recorder("WifiLogin_Manager"))
             {
                 Assert.Equal(new[] { "1920x1080 MJPG fps 15", "1024x768 MJPG fps 30", "640x480 MJPG fps 30" }, LoggedIn(gatewayPath).supportedFormats().Select(f => f.ToString()));
+                using (Serve("iZiggi", out widestFirstPath, "1920x1080@15", "640x480@30", "1024x768@30"))
+                    Assert.Equal(new[] { "1920x1080 MJPG fps 15", "1024x768 MJPG fps 30", "640x480 MJPG fps 30" }, LoggedIn(widestFirstPath).supportedFormats().Select(f => f.ToString()));
 
                 NetCamera refused = new NetCamera("iZiggi", gatewayPath, null);
                 refused.DeviceAccount = "admin";
