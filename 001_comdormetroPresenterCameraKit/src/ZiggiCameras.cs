@@ -26,16 +26,11 @@ namespace com.dormetro.Presenter.CameraKit
         public override string devicePath { get { return mdevice.DevicePath; } }
     }
 
-    public class ZiggiHD_2 : DORMETROCameraWithHID
+    public class ZiggiHD_2 : ZiggiHD
     {
         public ZiggiHD_2(DsDevice device) : base(device)
         {
-            this.usb.CheckDevicePresent();
         }
-
-        public override string model { get { return @"DORMETRO Ziggi HD"; } }
-        public override string shortModel { get { return @"Ziggi HD"; } }
-        public override string devicePath { get { return mdevice.DevicePath; } }
     }
 
     public class VZ_1 : DORMETROCameraWithHID
