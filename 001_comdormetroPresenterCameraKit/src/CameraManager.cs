@@ -50,8 +50,11 @@ namespace com.dormetro.Presenter.CameraKit
         {
             get
             {
-                List<Camera> cameras = new List<Camera>(m_CameraList);
-                return cameras;
+                lock (lockObj)
+                {
+                    List<Camera> cameras = new List<Camera>(m_CameraList);
+                    return cameras;
+                }
             }
         }
 
@@ -72,6 +75,7 @@ namespace com.dormetro.Presenter.CameraKit
         private static CameraManager m_manager = null;
 
         DispatcherTimer updateSelfInformation;
+        Dispatcher m_MonitorDispatcher = Dispatcher.CurrentDispatcher;
         object lockObj = new object();
         List<Camera> m_CameraList = new List<Camera>();
 
@@ -217,7 +221,8 @@ namespace com.dormetro.Presenter.CameraKit
 
        /// <summary>
        /// Runs on a WMI thread. Both timers are paused so the periodic refresh and the network scan
-       /// do not touch the camera list during the rescan.
+       /// do not touch the camera list during the rescan; the network scan resumes only if it was
+       /// running.
        /// </summary>
        void USBAdded(object sender, EventArgs e)
        {
@@ -225,7 +230,8 @@ namespace com.dormetro.Presenter.CameraKit
            {
                updateSelfInformation.Stop();
            }
-           if (scanNetCameraTimer!=null&&scanNetCameraTimer.Enabled)
+           bool isScanningNet = scanNetCameraTimer != null && scanNetCameraTimer.Enabled;
+           if (isScanningNet)
            {
                scanNetCameraTimer.Stop();
            }
@@ -241,7 +247,7 @@ namespace com.dormetro.Presenter.CameraKit
                    updateSelfInformation.Start();
                }
            }
-           if (scanNetCameraTimer!=null)
+           if (isScanningNet)
            {
                scanNetCameraTimer.Start();
            }
@@ -258,7 +264,8 @@ namespace com.dormetro.Presenter.CameraKit
            {
                updateSelfInformation.Stop();
            }
-           if (scanNetCameraTimer != null && scanNetCameraTimer.Enabled)
+           bool isScanningNet = scanNetCameraTimer != null && scanNetCameraTimer.Enabled;
+           if (isScanningNet)
            {
                scanNetCameraTimer.Stop();
            }
@@ -273,13 +280,14 @@ namespace com.dormetro.Presenter.CameraKit
                    updateSelfInformation.Start();
                }
            }
-           if (scanNetCameraTimer!=null&&!scanNetCameraTimer.Enabled)
+           if (isScanningNet)
            {
                scanNetCameraTimer.Start();
            }
        }
         /// <summary>
-        /// Lazy creation without a lock; the first access is expected from one thread.
+        /// Lazy creation without a lock; the first access is expected from one thread, the UI
+        /// thread, whose dispatcher then runs the refresh timer.
         /// </summary>
         public static CameraManager sharedManager
         {
@@ -486,6 +494,7 @@ namespace com.dormetro.Presenter.CameraKit
                             // interfaces.
                             IPAddress gateway = client.Interfaces[i].NetworkInterface.GetIPProperties().GatewayAddresses[0].Address;
                             bool bo = false;
+                            lock (lockObj)
                             for (int ii = 0; ii < m_CameraList.Count; ++ii)
                             {
                                 if (m_CameraList[ii].CameraInstanceName == gatewayName + " #1")
@@ -502,6 +511,7 @@ namespace com.dormetro.Presenter.CameraKit
                                 if (ncam.NetCameraType != CameraManager.NetCameraType.None)
                                 {
                                     bool find = false;
+                                    lock (lockObj)
                                     for (int ii = 0; ii < m_CameraList.Count; ii++)
                                     {
                                         // A network camera is always numbered #1, so only one
@@ -587,11 +597,11 @@ namespace com.dormetro.Presenter.CameraKit
         /// </summary>
         private void detachNetCameraDevice()
         {
-            for (int i = 0; i < m_CameraList.Count; ++i)
+            foreach (Camera camera in cameras)
             {
-                if (m_CameraList[i].CameraInstanceName == gatewayName + " #1")
+                if (camera.CameraInstanceName == gatewayName + " #1")
                 {
-                    detachDevice(m_CameraList[i]);
+                    detachDevice(camera);
                     gatewayName = "";
                 }
             }
@@ -655,12 +665,15 @@ namespace com.dormetro.Presenter.CameraKit
         {
             if (camera != null)
             {
-                m_CameraList.Add(camera);
+                lock (lockObj)
+                {
+                    m_CameraList.Add(camera);
+                }
                 com.dormetro.Presenter.ToolKit.NotificationCenter.defaultCenter.postNotification(Notification.DeviceAttached, this, camera);
                 if (updateSelfInformation == null || !updateSelfInformation.IsEnabled)
                 {
                     updateSelfInformation = null;
-                    updateSelfInformation = new DispatcherTimer();
+                    updateSelfInformation = new DispatcherTimer(DispatcherPriority.Background, m_MonitorDispatcher);
                     updateSelfInformation.Interval = TimeSpan.FromSeconds(0.5);
                     updateSelfInformation.Tick += new EventHandler(updateSelfInformation_Tick);
                     updateSelfInformation.Start();
@@ -702,6 +715,7 @@ namespace com.dormetro.Presenter.CameraKit
         /// </summary>
         void updateSelfInformation_Tick(object sender, EventArgs e)
         {
+            lock (lockObj)
             for (int i = 0; i < m_CameraList.Count; ++i)
             {
                 m_CameraList[i].updateSelfInfo();
@@ -719,7 +733,10 @@ namespace com.dormetro.Presenter.CameraKit
             {
                 camera.prepareToDetach();
 
-                m_CameraList.Remove(camera);
+                lock (lockObj)
+                {
+                    m_CameraList.Remove(camera);
+                }
                 com.dormetro.Presenter.ToolKit.NotificationCenter.defaultCenter.postNotification(Notification.DeviceDetached, this, camera);
 
                 Hashtable ht = new Hashtable();

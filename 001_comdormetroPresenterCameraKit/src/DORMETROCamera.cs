@@ -67,7 +67,7 @@ namespace com.dormetro.Presenter.CameraKit
                 string s2 = @"SYSTEM\CurrentControlSet\Enum\USB\" + s[1] + @"\" + s[2];
                 RegistryKey hklm = Registry.LocalMachine;
 
-                RegistryKey BaseSKey = hklm.OpenSubKey(s2);
+                using (RegistryKey BaseSKey = hklm.OpenSubKey(s2))
                 if (BaseSKey != null)
                 {
                     keys = (String[])(BaseSKey.GetValue("HardwareID"));

@@ -31,6 +31,7 @@ namespace com.dormetro.Presenter.CameraKit
         public IPEndPoint DeviceIPEndPoint;
         public string GatewayPath;
         private System.Timers.Timer pollingTimers;
+        private readonly object pollingLock = new object();
         public System.Threading.SynchronizationContext sync;
         private CameraManager.NetCameraType m_NetCameraType;
         private bool isFocusButtonPress;
@@ -201,7 +202,21 @@ namespace com.dormetro.Presenter.CameraKit
                 {
                     pollingTimers = new System.Timers.Timer(3000);
                 }
-                pollingTimers.Elapsed += new System.Timers.ElapsedEventHandler(deviceValueTimer_Elapsed);
+                // A tick that comes while the previous one still waits on the camera is skipped.
+                pollingTimers.Elapsed += delegate (object timer, ElapsedEventArgs args)
+                {
+                    if (System.Threading.Monitor.TryEnter(pollingLock))
+                    {
+                        try
+                        {
+                            deviceValueTimer_Elapsed(timer, args);
+                        }
+                        finally
+                        {
+                            System.Threading.Monitor.Exit(pollingLock);
+                        }
+                    }
+                };
             }
 
             return isLogin;

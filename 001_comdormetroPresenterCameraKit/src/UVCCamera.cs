@@ -204,13 +204,14 @@ namespace com.dormetro.Presenter.CameraKit
                         format.height = v.BmiHeader.Height;
                         format.mediaType = media.subType;
                         // AvgTimePerFrame is in 100 ns units, so 333333 gives 10000000 / 333333 =
-                        // 30 fps. A zero value here would throw a divide-by-zero error.
-                        format.fps = (int)(10000000 / v.AvgTimePerFrame);
+                        // 30 fps. A zero value gives 0 fps.
+                        format.fps = v.AvgTimePerFrame == 0 ? 0 : (int)(10000000 / v.AvgTimePerFrame);
                         formats.Add(format);
                     }
 
                 }
 
+                DsUtils.FreeAMMediaType(media);
             }
 
 
@@ -229,8 +230,6 @@ namespace com.dormetro.Presenter.CameraKit
 
 
             Marshal.FreeCoTaskMem(TaskMemPointer);
-            // Only the media type from the last pass is freed here.
-            DsUtils.FreeAMMediaType(media);
             return formats;
         }
         /// <summary>
@@ -305,8 +304,8 @@ namespace com.dormetro.Presenter.CameraKit
         }
 
         /// <summary>
-        /// A failed Get returns the HRESULT itself, so the caller cannot tell a failure from a
-        /// value. Returns 0 when the filter has no proc-amp interface.
+        /// A failed Get returns 0 and leaves its HRESULT in hr. Returns 0 when the filter has no
+        /// proc-amp interface.
         /// </summary>
         private int VideoProcAmpGetValue(VideoProcAmpProperty prop)
         {
@@ -322,7 +321,7 @@ namespace com.dormetro.Presenter.CameraKit
                 }
                 else
                 {
-                    return hr;
+                    return 0;
                 }
             }
             return 0;
@@ -379,7 +378,7 @@ namespace com.dormetro.Presenter.CameraKit
 
         /// <summary>
         /// Narrows to short; values outside the short range wrap. A type that is none of the listed
-        /// ones leaves 0.
+        /// ones leaves 0. A read the device fails gives Failed.
         /// </summary>
         private CommendReturnValue getAdjust_MiddleInterface(VideoProcAmpProperty propertyEnum, out short value, PropertyValueType type)
         {
@@ -406,7 +405,7 @@ namespace com.dormetro.Presenter.CameraKit
                     value = (short)def;
                 }
             }
-            return CommendReturnValue.Succeeded;
+            return hr == 0 ? CommendReturnValue.Succeeded : CommendReturnValue.Failed;
         }
         #endregion
         #region Usb interface
@@ -576,7 +575,7 @@ namespace com.dormetro.Presenter.CameraKit
             else
                 focusDistance = (short)getFocusRange(type);
 
-            return CommendReturnValue.Succeeded;
+            return hr == 0 ? CommendReturnValue.Succeeded : CommendReturnValue.Failed;
         }
         /// <summary>
         /// Any type not listed, including Current, falls back to the default value.
@@ -640,7 +639,7 @@ namespace com.dormetro.Presenter.CameraKit
                 }
                 else
                 {
-                    return hr;
+                    return 0;
                 }
             }
             return 0;
@@ -654,7 +653,7 @@ namespace com.dormetro.Presenter.CameraKit
             if (ccp != null)
             {
                 CameraControlFlags Flag;
-                ccp.GetRange(prop, out min, out max, out stepDelta, out defaultValue, out Flag);
+                hr = ccp.GetRange(prop, out min, out max, out stepDelta, out defaultValue, out Flag);
             }
             else
             {

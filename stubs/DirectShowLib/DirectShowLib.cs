@@ -2,12 +2,14 @@
 // capture device behind it. A test or run plugs in virtual capture devices with
 // VirtualCaptureDevice.Plug and takes them out with Unplug; DsDevice.GetDevicesOfCat lists the
 // plugged ones. Each device keeps its current mode and its picture and camera-control values,
-// each within a fixed range with a default, and refuses an out-of-range value with a failed
-// HRESULT.
+// each within a fixed range with a default, and refuses an out-of-range value, or any call once
+// unplugged, with a failed HRESULT. VirtualCaptureDevice.HeldFormatBlocks counts the format
+// blocks handed out and not yet freed with DsUtils.FreeAMMediaType.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace DirectShowLib
 {
@@ -122,6 +124,7 @@ namespace DirectShowLib
         {
             if (mediaType != null && mediaType.formatPtr != IntPtr.Zero)
             {
+                Interlocked.Decrement(ref VirtualCaptureDevice.s_HeldFormatBlocks);
                 Marshal.FreeCoTaskMem(mediaType.formatPtr);
                 mediaType.formatPtr = IntPtr.Zero;
                 mediaType.formatSize = 0;
@@ -149,13 +152,14 @@ namespace DirectShowLib
 
         internal AMMediaType ToMediaType()
         {
-            VideoInfoHeader header = new VideoInfoHeader { AvgTimePerFrame = 10000000L / Fps };
+            VideoInfoHeader header = new VideoInfoHeader { AvgTimePerFrame = Fps == 0 ? 0 : 10000000L / Fps };
             header.BmiHeader.Width = Width;
             header.BmiHeader.Height = Height;
             header.BmiHeader.BitCount = (short)(FourCC == "YUY2" ? 16 : 24);
             AMMediaType media = new AMMediaType { majorType = MediaType.Video, subType = MediaSubType.FourCC(FourCC), formatType = FormatType.VideoInfo };
             media.formatSize = Marshal.SizeOf(typeof(VideoInfoHeader));
             media.formatPtr = Marshal.AllocCoTaskMem(media.formatSize);
+            Interlocked.Increment(ref VirtualCaptureDevice.s_HeldFormatBlocks);
             Marshal.StructureToPtr(header, media.formatPtr, false);
             return media;
         }
@@ -192,6 +196,7 @@ namespace DirectShowLib
     public class VirtualCaptureDevice
     {
         private static readonly List<VirtualCaptureDevice> s_Plugged = new List<VirtualCaptureDevice>();
+        internal static int s_HeldFormatBlocks;
 
         internal readonly object Sync = new object();
         internal readonly Dictionary<VideoProcAmpProperty, DeviceProperty> ProcAmp = new Dictionary<VideoProcAmpProperty, DeviceProperty>
@@ -213,6 +218,11 @@ namespace DirectShowLib
         public string DevicePath { get; private set; }
         public VideoMode[] Modes { get; private set; }
         public VideoMode CurrentMode { get; internal set; }
+
+        public static int HeldFormatBlocks
+        {
+            get { return s_HeldFormatBlocks; }
+        }
 
         public bool IsPlugged
         {
@@ -334,6 +344,8 @@ namespace DirectShowLib
             min = max = step = def = flags = 0;
             lock (Device.Sync)
             {
+                if (!Device.IsPlugged)
+                    return DsError.E_DEVICE_NOT_CONNECTED;
                 if (!properties.TryGetValue(key, out property))
                     return DsError.E_PROP_ID_UNSUPPORTED;
                 min = property.Min;
@@ -349,7 +361,11 @@ namespace DirectShowLib
         {
             DeviceProperty property;
             lock (Device.Sync)
+            {
+                if (!Device.IsPlugged)
+                    return DsError.E_DEVICE_NOT_CONNECTED;
                 return properties.TryGetValue(key, out property) ? property.Set(value, flags) : DsError.E_PROP_ID_UNSUPPORTED;
+            }
         }
 
         private int Get<T>(Dictionary<T, DeviceProperty> properties, T key, out int value, out int flags)
@@ -358,6 +374,8 @@ namespace DirectShowLib
             value = flags = 0;
             lock (Device.Sync)
             {
+                if (!Device.IsPlugged)
+                    return DsError.E_DEVICE_NOT_CONNECTED;
                 if (!properties.TryGetValue(key, out property))
                     return DsError.E_PROP_ID_UNSUPPORTED;
                 value = property.Value;

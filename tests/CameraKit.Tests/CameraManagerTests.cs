@@ -4,6 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Threading;
 using com.dormetro.Presenter.CameraKit;
 using com.dormetro.Presenter.ToolKit;
 using Xunit;
@@ -42,6 +45,41 @@ namespace CameraKit.Tests
             NotificationCenter.defaultCenter.postNotification("TestNote", this, 4);
 
             Assert.Equal(new[] { "first 1", "second 1", "second 3" }, calls);
+        }
+
+        private class RefreshedCamera : Camera
+        {
+            public int Refreshes;
+
+            public override void updateSelfInfo()
+            {
+                Interlocked.Increment(ref Refreshes);
+            }
+        }
+
+        /// <summary>
+        /// The refresh timer stops when the list empties; the next camera, here attached from a
+        /// timer thread as the network scan does, starts it again on the monitor's thread.
+        /// </summary>
+        [Fact]
+        public async Task ARefreshTimerRestartedFromATimerThreadTicksOnTheMonitorsThread()
+        {
+            CameraManager manager = Rig.Manager;
+            DispatcherTimer timer = (DispatcherTimer)typeof(CameraManager).GetField("updateSelfInformation", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
+            timer.Stop();
+            RefreshedCamera camera = new RefreshedCamera { CameraInstanceName = "Refreshed #1" };
+            await Task.Run(() => manager.attachDevice(camera));
+            try
+            {
+                DateTime deadline = DateTime.Now.AddSeconds(5);
+                while (camera.Refreshes == 0 && DateTime.Now < deadline)
+                    await Task.Delay(50);
+                Assert.NotEqual(0, camera.Refreshes);
+            }
+            finally
+            {
+                typeof(CameraManager).GetMethod("detachDevice", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, new object[] { camera });
+            }
         }
 
         private static string Run(string file, string arguments)

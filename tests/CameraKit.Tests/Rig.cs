@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Windows.Threading;
 using com.dormetro.Presenter.CameraKit;
 using com.dormetro.Presenter.ToolKit;
 using DirectShowLib;
@@ -11,8 +13,9 @@ using Xunit;
 namespace CameraKit.Tests
 {
     /// <summary>
-    /// Plugs the virtual devices once and starts the camera monitor on them, as the program does;
-    /// Attached holds what the monitor's start posted.
+    /// Plugs the virtual devices once and starts the camera monitor on them, as the program does,
+    /// on a thread that then runs its dispatcher like the program's UI thread; Attached holds what
+    /// the monitor's start posted.
     /// </summary>
     public static class Rig
     {
@@ -45,9 +48,19 @@ namespace CameraKit.Tests
             foreach (string path in paths)
                 VirtualCaptureDevice.Plug("USB Video Device", path, Modes);
             VirtualCaptureDevice.Plug("USB Video Device", PathOf("vid_1778&pid_0205", "7&noformats"));
-            NotificationCenter.NotificationHandler record = (name, sender, camera) => Attached.Add(camera);
+            List<object> attached = Attached;
+            NotificationCenter.NotificationHandler record = (name, sender, camera) => attached.Add(camera);
             NotificationCenter.defaultCenter.addNotificationObserver(CameraManager.Notification.DeviceAttached, record);
-            CameraManager.sharedManager.startMonitor(false);
+            using (ManualResetEvent started = new ManualResetEvent(false))
+            {
+                new Thread(() =>
+                {
+                    CameraManager.sharedManager.startMonitor(false);
+                    started.Set();
+                    Dispatcher.Run();
+                }) { IsBackground = true, Name = "UI" }.Start();
+                started.WaitOne();
+            }
             NotificationCenter.defaultCenter.removeNotificationObserver(CameraManager.Notification.DeviceAttached, record);
         }
 

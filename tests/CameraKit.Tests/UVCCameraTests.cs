@@ -19,7 +19,9 @@ namespace CameraKit.Tests
         public void SupportedFormatsFollowEachModelsRules()
         {
             Camera ziggi = Rig.Camera("Ziggi #1");
+            int heldFormatBlocks = VirtualCaptureDevice.HeldFormatBlocks;
             List<VideoResolutionFormat> uvc = ziggi.supportedFormats();
+            Assert.Equal(heldFormatBlocks, VirtualCaptureDevice.HeldFormatBlocks);
             Assert.Equal(new[] { 1920, 1280, 1024, 1024, 640, 320 }, uvc.Select(f => f.width));
             Assert.DoesNotContain(uvc, f => f.width == 800);
 
@@ -32,13 +34,16 @@ namespace CameraKit.Tests
             Assert.Equal("320x240 MJPG fps 15", format.ToString());
 
             VirtualCaptureDevice yuy2Only = VirtualCaptureDevice.Plug("Webcam", Rig.PathOf("vid_046d&pid_0826", "7&yuy2"), new VideoMode("YUY2", 640, 480, 30), new VideoMode("YUY2", 1280, 720, 10));
+            VirtualCaptureDevice noFrameInterval = VirtualCaptureDevice.Plug("Webcam", Rig.PathOf("vid_1778&pid_0205", "7&norate"), new VideoMode("MJPG", 640, 480, 0), new VideoMode("MJPG", 1024, 768, 30));
             try
             {
                 Assert.Equal(new[] { "1280x720 YUY2 fps 10", "640x480 YUY2 fps 30" }, Strings(new OtherUVCCamera(Rig.Device("7&yuy2")).supportedFormats()));
+                Assert.Equal(new[] { "1024x768 MJPG fps 30", "640x480 MJPG fps 0" }, Strings(new Ziggi(Rig.Device("7&norate")).supportedFormats()));
             }
             finally
             {
                 yuy2Only.Unplug();
+                noFrameInterval.Unplug();
             }
         }
 
@@ -93,6 +98,20 @@ namespace CameraKit.Tests
                     return (short)args[0];
                 }));
             }
+
+            short value;
+            Camera unplugged = UnpluggedZiggi("7&gone");
+            Assert.Equal(Camera.CommendReturnValue.Failed, unplugged.getBrightness(out value, Camera.PropertyValueType.Current));
+            Assert.Equal(0, value);
+            Assert.Equal(Camera.CommendReturnValue.Failed, unplugged.getBrightness(out value, Camera.PropertyValueType.Maximum));
+        }
+
+        private static Camera UnpluggedZiggi(string instance)
+        {
+            VirtualCaptureDevice device = VirtualCaptureDevice.Plug("USB Video Device", Rig.PathOf("vid_1778&pid_0205", instance), Rig.Modes);
+            Camera camera = new Ziggi(Rig.Device(instance));
+            device.Unplug();
+            return camera;
         }
 
         [Fact]
@@ -117,6 +136,11 @@ namespace CameraKit.Tests
             Assert.Equal(1023, distance);
             camera.getFocusValue(out distance, Camera.PropertyValueType.Default);
             Assert.Equal(68, distance);
+
+            Camera unplugged = UnpluggedZiggi("7&gonefocus");
+            Assert.Equal(Camera.CommendReturnValue.Failed, unplugged.getFocusValue(out distance, Camera.PropertyValueType.Current));
+            Assert.Equal(0, distance);
+            Assert.Equal(Camera.CommendReturnValue.Failed, unplugged.getFocusValue(out distance, Camera.PropertyValueType.Maximum));
         }
 
         private static IAMCameraControl CameraControlOf(Camera camera)
