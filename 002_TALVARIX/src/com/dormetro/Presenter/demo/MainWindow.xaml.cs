@@ -80,14 +80,13 @@ namespace com.dormetro.Presenter.demo {
 			updateCameraList();
 		}
 
-		private delegate void dele_SaveCameraImage();
 		private void camera_snap_shot_click(String str, object sender, object  userInfo){
-			System.Console.WriteLine((((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName + " snap shot button is clicked."));
 			if (!(Dispatcher.CheckAccess()))
 			{
-				this.Dispatcher.Invoke(new dele_SaveCameraImage(SaveCameraImage));
+				this.Dispatcher.Invoke(new dele_func(camera_snap_shot_click), str, sender, userInfo);
 				return;
 			}
+			System.Console.WriteLine((((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName + " snap shot button is clicked."));
 			// The snapshot is saved only when the button event comes from the camera currently
 			// selected in the list.
 			if (((Camera)((Hashtable)userInfo)["Camera"]) == ((Camera)cameraListComboBox.SelectedItem))
@@ -98,6 +97,11 @@ namespace com.dormetro.Presenter.demo {
 
 		private void camera_focus_status(String str, object sender, object userInfo)
 		{
+			if (!(Dispatcher.CheckAccess()))
+			{
+				this.Dispatcher.Invoke(new dele_func(camera_focus_status), str, sender, userInfo);
+				return;
+			}
 			// Only FocusStatus 0 (start) and 1 (finish) produce a message; any other value is
 			// ignored.
 			if(((Hashtable)userInfo)["FocusStatus"].Equals((int)0))
@@ -114,6 +118,11 @@ namespace com.dormetro.Presenter.demo {
 
 		private void camera_focus_mode(String str, object sender, object userInfo)
 		{
+			if (!(Dispatcher.CheckAccess()))
+			{
+				this.Dispatcher.Invoke(new dele_func(camera_focus_mode), str, sender, userInfo);
+				return;
+			}
 			// Only FocusMode 0 (S-AF) and 1 (C-AF) produce a message; any other value is ignored.
 			if(((Hashtable)userInfo)["FocusMode"].Equals((int)0))
 			{
@@ -234,10 +243,10 @@ namespace com.dormetro.Presenter.demo {
 				// The dirty rect is added before Unlock so the whole picture is redrawn.
 				writeableBitmap.Lock();
 				Int32Rect rect = new Int32Rect(0, 0, (int)writeableBitmap.Width, (int)writeableBitmap.Height);
-				// Copies bufferLength bytes straight into the back buffer with no size check. The
-				// frame must fit the bitmap: Bgr32 uses 4 bytes per pixel, so 800x600 needs
-				// 800*600*4 = 1,920,000 bytes. A longer frame writes past the buffer.
-				CopyMemory(writeableBitmap.BackBuffer, pBmp, (Int32)bufferLength);
+				// Copies bufferLength bytes into the back buffer, at most what it holds: Bgr32 uses
+				// 4 bytes per pixel, so 800x600 holds 800*600*4 = 1,920,000 bytes. The rest of a
+				// longer frame is dropped.
+				CopyMemory(writeableBitmap.BackBuffer, pBmp, Math.Min((Int32)bufferLength, writeableBitmap.BackBufferStride * writeableBitmap.PixelHeight));
 				writeableBitmap.AddDirtyRect(rect);
 				writeableBitmap.Unlock();
 			}
@@ -450,7 +459,10 @@ namespace com.dormetro.Presenter.demo {
 		}
 		private void reset_uvc_adjustment_Click(object sender, RoutedEventArgs e)
 		{
-			AdjustCamera_GetCurrent(Camera.PropertyValueType.Default);
+			if (cameraListComboBox.SelectedIndex >= 0)
+			{
+				AdjustCamera_GetCurrent(Camera.PropertyValueType.Default);
+			}
 		}
 
 		private void buttonSnapShot_Click(object sender, RoutedEventArgs e) {
@@ -466,6 +478,7 @@ namespace com.dormetro.Presenter.demo {
 			// reversed top to bottom before saving.
 			bitmap.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipX);
 			bitmap.Save(name, ImageFormat.Jpeg);
+			bitmap.Dispose();
 			System.Diagnostics.Process.Start(AppDomain.CurrentDomain.BaseDirectory);
 		}
 
