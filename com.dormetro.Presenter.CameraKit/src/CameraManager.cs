@@ -84,10 +84,10 @@ namespace com.dormetro.Presenter.CameraKit
         /// thread.
         /// </summary>
         System.Timers.Timer scanNetCameraTimer = new System.Timers.Timer(10000);    // 10 secs
-        System.Timers.Timer pinIP_Timer = new System.Timers.Timer(10000);   // 10 secs
+        System.Timers.Timer pingIP_Timer = new System.Timers.Timer(10000);   // 10 secs
 
         bool m_IsMonitoring = false;
-        bool m_IsSupportOthserUVCCamera = false;
+        bool m_IsSupportOtherUVCCamera = false;
 
         string gatewayName = "";
         #region Singleton
@@ -109,7 +109,7 @@ namespace com.dormetro.Presenter.CameraKit
         /// Later calls do nothing while monitoring is on, so the flag for other UVC cameras is
         /// fixed by the first call.
         /// </summary>
-        public void startMonitor(bool isSupportOthserUVCCamera = false)
+        public void startMonitor(bool isSupportOtherUVCCamera = false)
         {
             if (!m_IsMonitoring)
             {
@@ -123,7 +123,7 @@ namespace com.dormetro.Presenter.CameraKit
                 ht.Add("6", null);
                 com.dormetro.Presenter.ToolKit.NotificationCenter.defaultCenter.postNotification("LogKit", this, ht);
 
-                m_IsSupportOthserUVCCamera = isSupportOthserUVCCamera;
+                m_IsSupportOtherUVCCamera = isSupportOtherUVCCamera;
 
                 // USB cameras are scanned before the WMI watchers start, so devices already
                 // plugged in are listed without waiting for a change event.
@@ -438,7 +438,7 @@ namespace com.dormetro.Presenter.CameraKit
                         bool isIntoCameraList = true;
                         if (camera is OtherUVCCamera)
                         {
-                            isIntoCameraList = m_IsSupportOthserUVCCamera;
+                            isIntoCameraList = m_IsSupportOtherUVCCamera;
                         }
 
                         // A device that reports no formats is never listed.
@@ -448,19 +448,19 @@ namespace com.dormetro.Presenter.CameraKit
                             // "Ziggi #3" listed, a new Ziggi becomes "Ziggi #2".
                             for (int i = 1; true; i++)
                             {
-                                string possiableCameraInstanceName = camera.shortModel + " #" + i;
-                                bool isExit = false;
+                                string possibleCameraInstanceName = camera.shortModel + " #" + i;
+                                bool isExisting = false;
                                 for (int ii = 0; ii < m_CameraList.Count; ++ii)
                                 {
-                                    if (m_CameraList[ii].CameraInstanceName == possiableCameraInstanceName)
+                                    if (m_CameraList[ii].CameraInstanceName == possibleCameraInstanceName)
                                     {
-                                        isExit = true;
+                                        isExisting = true;
                                         break;
                                     }
                                 }
-                                if (!isExit)
+                                if (!isExisting)
                                 {
-                                    camera.CameraInstanceName = possiableCameraInstanceName;
+                                    camera.CameraInstanceName = possibleCameraInstanceName;
                                     break;
                                 }
                             }
@@ -493,17 +493,17 @@ namespace com.dormetro.Presenter.CameraKit
                             // and is logged by the catch below, which also skips any later
                             // interfaces.
                             IPAddress gateway = client.Interfaces[i].NetworkInterface.GetIPProperties().GatewayAddresses[0].Address;
-                            bool bo = false;
+                            bool isListed = false;
                             lock (lockObj)
                             for (int ii = 0; ii < m_CameraList.Count; ++ii)
                             {
                                 if (m_CameraList[ii].CameraInstanceName == gatewayName + " #1")
                                 {
-                                    bo = true;
+                                    isListed = true;
                                     break;
                                 }
                             }
-                            if (!bo)
+                            if (!isListed)
                             {
                                 NetCamera ncam = new NetCamera(gatewayName, gateway.ToString(), new IPEndPoint(gateway, 8080));
                                 // NetCameraType None means the gateway did not answer as a known
@@ -543,8 +543,8 @@ namespace com.dormetro.Presenter.CameraKit
                             }
                             else
                             {
-                                bool pinResult = PingIP(gateway.ToString());
-                                if (!pinResult)
+                                bool pingResult = PingIP(gateway.ToString());
+                                if (!pingResult)
                                 {
                                     ++connect_Count;
                                     if (connect_Count == 3)

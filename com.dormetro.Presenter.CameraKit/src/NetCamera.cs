@@ -260,8 +260,8 @@ namespace com.dormetro.Presenter.CameraKit
                     }
 
 
-                    int intTemp = valueD[deviceValueItem.FocusMode];
-                    switch (intTemp)
+                    int focusMode = valueD[deviceValueItem.FocusMode];
+                    switch (focusMode)
                     {
                         case 0:
                             {
@@ -530,14 +530,14 @@ namespace com.dormetro.Presenter.CameraKit
                 {
                     string url = "http://" + GatewayPath + "/set_hid.cgi?" + "command=10";
 
-                    HttpWebResponse iZiggi_GCI_response = UrlRequest(url);
+                    HttpWebResponse iZiggi_CGI_response = UrlRequest(url);
 
-                    if (iZiggi_GCI_response == null)
+                    if (iZiggi_CGI_response == null)
                         return null;
 
-                    if (iZiggi_GCI_response.StatusCode == HttpStatusCode.OK)
+                    if (iZiggi_CGI_response.StatusCode == HttpStatusCode.OK)
                     {
-                        using (HttpWebResponse httpResponse = iZiggi_GCI_response)
+                        using (HttpWebResponse httpResponse = iZiggi_CGI_response)
                         {
                             if (httpResponse.StatusCode == HttpStatusCode.OK)
                             {
@@ -548,13 +548,13 @@ namespace com.dormetro.Presenter.CameraKit
                                     {
                                         string temp = reader.ReadToEnd();
                                         JObject jsonParsed = JObject.Parse(temp);
-                                        int staus = int.Parse(jsonParsed["Status"].ToString());
+                                        int status = int.Parse(jsonParsed["Status"].ToString());
 
-                                        if (staus == 1)
+                                        if (status == 1)
                                         {
                                             return new Dictionary<deviceValueItem, int>()
                                 {
-                                    { deviceValueItem.Status, staus},
+                                    { deviceValueItem.Status, status},
                                     { deviceValueItem.Exposure, int.Parse(jsonParsed["Exposure"].ToString())},
                                     { deviceValueItem.FocusMode, int.Parse(jsonParsed["Focus Mode"].ToString())},
                                     { deviceValueItem.FocusStatus, int.Parse(jsonParsed["Focus Status"].ToString())},
@@ -593,14 +593,14 @@ namespace com.dormetro.Presenter.CameraKit
                 if (GatewayPath != null)
                 {
                     string url = "http://" + GatewayPath + "/set_hid.cgi?" + "command=10";
-                    HttpWebResponse iZiggi_GCI_response = UrlRequest(url);
+                    HttpWebResponse iZiggi_CGI_response = UrlRequest(url);
 
-                    if (iZiggi_GCI_response == null)
+                    if (iZiggi_CGI_response == null)
                         return -1;
 
-                    if (iZiggi_GCI_response.StatusCode == HttpStatusCode.OK)
+                    if (iZiggi_CGI_response.StatusCode == HttpStatusCode.OK)
                     {
-                        using (HttpWebResponse httpResponse = iZiggi_GCI_response)
+                        using (HttpWebResponse httpResponse = iZiggi_CGI_response)
                         {
                             if (httpResponse.StatusCode == HttpStatusCode.OK)
                             {
@@ -674,14 +674,14 @@ namespace com.dormetro.Presenter.CameraKit
                         url = url + "&" + "value=" + value;
                     }
 
-                    HttpWebResponse iZiggi_GCI_response = UrlRequest(url);
+                    HttpWebResponse iZiggi_CGI_response = UrlRequest(url);
 
-                    if (iZiggi_GCI_response == null)
+                    if (iZiggi_CGI_response == null)
                         return false;
 
-                    if (iZiggi_GCI_response.StatusCode == HttpStatusCode.OK)
+                    if (iZiggi_CGI_response.StatusCode == HttpStatusCode.OK)
                     {
-                        using (HttpWebResponse httpResponse = iZiggi_GCI_response)
+                        using (HttpWebResponse httpResponse = iZiggi_CGI_response)
                         {
                             if (httpResponse.StatusCode == HttpStatusCode.OK)
                             {
