@@ -201,17 +201,17 @@ namespace DirectShowLib
         internal readonly object Sync = new object();
         internal readonly Dictionary<VideoProcAmpProperty, DeviceProperty> ProcAmp = new Dictionary<VideoProcAmpProperty, DeviceProperty>
         {
-            { VideoProcAmpProperty.Brightness, new DeviceProperty(-64, 64, 1, 0, 2) },
-            { VideoProcAmpProperty.Contrast, new DeviceProperty(0, 95, 1, 32, 2) },
-            { VideoProcAmpProperty.Hue, new DeviceProperty(-2000, 2000, 1, 0, 2) },
-            { VideoProcAmpProperty.Saturation, new DeviceProperty(0, 100, 1, 64, 2) },
-            { VideoProcAmpProperty.Sharpness, new DeviceProperty(1, 7, 1, 2, 2) },
-            { VideoProcAmpProperty.Gamma, new DeviceProperty(100, 300, 1, 100, 2) },
-            { VideoProcAmpProperty.WhiteBalance, new DeviceProperty(2800, 6500, 10, 4600, 1) },
+            { VideoProcAmpProperty.Brightness, new DeviceProperty(-64, 64, 1, 0, (int)VideoProcAmpFlags.Manual) },
+            { VideoProcAmpProperty.Contrast, new DeviceProperty(0, 95, 1, 32, (int)VideoProcAmpFlags.Manual) },
+            { VideoProcAmpProperty.Hue, new DeviceProperty(-2000, 2000, 1, 0, (int)VideoProcAmpFlags.Manual) },
+            { VideoProcAmpProperty.Saturation, new DeviceProperty(0, 100, 1, 64, (int)VideoProcAmpFlags.Manual) },
+            { VideoProcAmpProperty.Sharpness, new DeviceProperty(1, 7, 1, 2, (int)VideoProcAmpFlags.Manual) },
+            { VideoProcAmpProperty.Gamma, new DeviceProperty(100, 300, 1, 100, (int)VideoProcAmpFlags.Manual) },
+            { VideoProcAmpProperty.WhiteBalance, new DeviceProperty(2800, 6500, 10, 4600, (int)VideoProcAmpFlags.Auto) },
         };
         internal readonly Dictionary<CameraControlProperty, DeviceProperty> CameraControl = new Dictionary<CameraControlProperty, DeviceProperty>
         {
-            { CameraControlProperty.Focus, new DeviceProperty(0, 1023, 1, 68, 1) },
+            { CameraControlProperty.Focus, new DeviceProperty(0, 1023, 1, 68, (int)CameraControlFlags.Auto) },
         };
 
         public string Name { get; private set; }
