@@ -52,8 +52,7 @@ namespace com.dormetro.Presenter.CameraKit
             {
                 lock (lockObj)
                 {
-                    List<Camera> cameras = new List<Camera>(m_CameraList);
-                    return cameras;
+                    return new List<Camera>(m_CameraList);
                 }
             }
         }

@@ -59,28 +59,22 @@ namespace com.dormetro.Presenter.CameraKit
             if (mdevice != null)
             {
                 string[] keys = null;
-                string[] s = null;
+                string[] parts = mdevice.DevicePath.Split('#');
 
-                string s1 = mdevice.DevicePath;
-                s = s1.Split('#');
+                string keyPath = @"SYSTEM\CurrentControlSet\Enum\USB\" + parts[1] + @"\" + parts[2];
 
-                string s2 = @"SYSTEM\CurrentControlSet\Enum\USB\" + s[1] + @"\" + s[2];
-                RegistryKey hklm = Registry.LocalMachine;
-
-                using (RegistryKey BaseSKey = hklm.OpenSubKey(s2))
+                using (RegistryKey BaseSKey = Registry.LocalMachine.OpenSubKey(keyPath))
                 if (BaseSKey != null)
                 {
                     keys = (String[])(BaseSKey.GetValue("HardwareID"));
 
                     if (keys != null)
                     {
-                        string s3 = keys[0];
-                        s = s3.Split('&');
+                        parts = keys[0].Split('&');
 
-                        if (s != null && s.Length > 3)
+                        if (parts != null && parts.Length > 3)
                         {
-                            s3 = s[2].Substring(4, s[2].Length - 4);
-                            ver = s3;
+                            ver = parts[2].Substring(4, parts[2].Length - 4);
                             return CommendReturnValue.Succeeded;
                         }
                     }

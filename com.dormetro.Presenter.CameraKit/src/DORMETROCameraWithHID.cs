@@ -139,7 +139,7 @@ namespace com.dormetro.Presenter.CameraKit
         /// </summary>
         public override CommendReturnValue getExposure(out short value, PropertyValueType type)
         {
-            value = (Int16)m_Exposure;
+            value = m_Exposure;
             return CommendReturnValue.Succeeded;
         }
 

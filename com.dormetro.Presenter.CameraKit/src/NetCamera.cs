@@ -720,8 +720,7 @@ namespace com.dormetro.Presenter.CameraKit
 
         public override List<VideoResolutionFormat> supportedFormats()
         {
-            List<VideoResolutionFormat> list = allResolutionList;
-            return list;
+            return allResolutionList;
         }
 
 
@@ -740,7 +739,7 @@ namespace com.dormetro.Presenter.CameraKit
                 if (GatewayPath != null)
                 {
                     videoIsReady = true;
-                    string url = string.Concat(new object[] { "http://", GatewayPath, "/api.cgi?id=", EscapeQueryValue(DeviceAccount), "&pwd=", EscapeQueryValue(DevicePassword), "&resolution=", format.width, "x", format.height });
+                    string url = "http://" + GatewayPath + "/api.cgi?id=" + EscapeQueryValue(DeviceAccount) + "&pwd=" + EscapeQueryValue(DevicePassword) + "&resolution=" + format.width + "x" + format.height;
                     m_videoFormat = setFormat_WebResponse(url, format);
 
                     if (pollingTimers != null)
@@ -990,11 +989,10 @@ namespace com.dormetro.Presenter.CameraKit
         /// <summary>
         /// HttpWebResponse Request Function
         /// </summary>
-        /// <param name="web_cmd"></param>
+        /// <param name="url"></param>
         /// <returns></returns>
-        private HttpWebResponse UrlRequest(string web_cmd)
+        private HttpWebResponse UrlRequest(string url)
         {
-            string url = web_cmd;
             HttpWebResponse response = null;
             try
             {

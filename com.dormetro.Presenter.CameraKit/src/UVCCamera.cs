@@ -255,8 +255,7 @@ namespace com.dormetro.Presenter.CameraKit
         {
             VideoResolutionFormat find = new VideoResolutionFormat();
             
-            List<VideoResolutionFormat> supF = supportedFormats();
-            foreach (VideoResolutionFormat Vfmt in supF)
+            foreach (VideoResolutionFormat Vfmt in supportedFormats())
             {
                 if (Vfmt.width == 1024 && Vfmt.height == 768)
                     find = Vfmt;

@@ -48,7 +48,7 @@ namespace com.dormetro.Presenter.demo {
 			NotificationCenter.defaultCenter.addNotificationObserver("HID_C_AF",camera_focus_mode);
 			NotificationCenter.defaultCenter.addNotificationObserver("CAMERA_EXPOSURE_CHANGE",camera_exposure_value);
 			this.cameraManager = CameraManager.sharedManager;
-			this.cameraManager.startMonitor(((bool)false));
+			this.cameraManager.startMonitor(false);
 			cameraListComboBox.ItemsSource = this.cameraManager.cameras;
 
 			this.cb_streamObserverEX = new CameraKit.StreamProxy.StreamObserverEX(this.update_ucCameraModeImageEX);
@@ -104,14 +104,14 @@ namespace com.dormetro.Presenter.demo {
 			}
 			// Only FocusStatus 0 (start) and 1 (finish) produce a message; any other value is
 			// ignored.
-			if(((Hashtable)userInfo)["FocusStatus"].Equals((int)0))
+			if(((Hashtable)userInfo)["FocusStatus"].Equals(0))
 			{
 				System.Console.WriteLine(((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName.ToString() + " Focus Start");
 				msg_text.Text = ((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName.ToString() + " Focus Start";
 			}
-			else if(((Hashtable)userInfo)["FocusStatus"].Equals((int)1))
+			else if(((Hashtable)userInfo)["FocusStatus"].Equals(1))
 			{
-				System.Console.WriteLine(((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName.ToString() + " Focus Finish");;
+				System.Console.WriteLine(((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName.ToString() + " Focus Finish");
 				msg_text.Text = ((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName.ToString() + " Focus Finish";
 			}
 		}
@@ -124,14 +124,14 @@ namespace com.dormetro.Presenter.demo {
 				return;
 			}
 			// Only FocusMode 0 (S-AF) and 1 (C-AF) produce a message; any other value is ignored.
-			if(((Hashtable)userInfo)["FocusMode"].Equals((int)0))
+			if(((Hashtable)userInfo)["FocusMode"].Equals(0))
 			{
 				System.Console.WriteLine(((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName.ToString() + " S-AF");
 				msg_text.Text = ((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName.ToString() + " S-AF";
 			}
-			else if(((Hashtable)userInfo)["FocusMode"].Equals((int)1))
+			else if(((Hashtable)userInfo)["FocusMode"].Equals(1))
 			{
-				System.Console.WriteLine(((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName.ToString() + " C-AF");;
+				System.Console.WriteLine(((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName.ToString() + " C-AF");
 				msg_text.Text = ((Camera)((Hashtable)userInfo)["Camera"]).CameraInstanceName.ToString() + " C-AF";
 			}
 		}
@@ -214,7 +214,7 @@ namespace com.dormetro.Presenter.demo {
 			// empty catch swallows that and any device error, so the button then does nothing.
 			try
 			{
-				(cameraListComboBox.SelectedItem as Camera).setFocus(false, (short)0);
+				(cameraListComboBox.SelectedItem as Camera).setFocus(false, 0);
 				(cameraListComboBox.SelectedItem as Camera).startFocus();
 			}
 			catch(Exception)
@@ -246,7 +246,7 @@ namespace com.dormetro.Presenter.demo {
 				// Copies bufferLength bytes into the back buffer, at most what it holds: Bgr32 uses
 				// 4 bytes per pixel, so 800x600 holds 800*600*4 = 1,920,000 bytes. The rest of a
 				// longer frame is dropped.
-				CopyMemory(writeableBitmap.BackBuffer, pBmp, Math.Min((Int32)bufferLength, writeableBitmap.BackBufferStride * writeableBitmap.PixelHeight));
+				CopyMemory(writeableBitmap.BackBuffer, pBmp, Math.Min(bufferLength, writeableBitmap.BackBufferStride * writeableBitmap.PixelHeight));
 				writeableBitmap.AddDirtyRect(rect);
 				writeableBitmap.Unlock();
 			}
