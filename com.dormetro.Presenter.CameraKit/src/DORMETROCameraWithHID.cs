@@ -72,7 +72,7 @@ namespace com.dormetro.Presenter.CameraKit
                         case DeviceMessage.Exposure:
                             // Byte 2 of the report is the exposure level; the current lock state
                             // goes along with it.
-                            int val = int.Parse(args.data[2].ToString());
+                            int val = args.data[2];
                             Hashtable exposure = new Hashtable();
                             exposure.Add("Camera", this);
                             exposure.Add("ExposureValue", val);

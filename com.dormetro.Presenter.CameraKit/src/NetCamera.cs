@@ -489,7 +489,7 @@ namespace com.dormetro.Presenter.CameraKit
                                         JArray resolution = jsonParsed["GET_RESOLUTION"] as JArray;
                                         string resolutionString = resolution[0]["resolution"].ToString();
                                         string[] resolutionStringSplit = resolutionString.Split('x');
-                                        resolutionTemp = new Size(int.Parse(resolutionStringSplit[0].ToString()), int.Parse(resolutionStringSplit[1].ToString()));
+                                        resolutionTemp = new Size(int.Parse(resolutionStringSplit[0]), int.Parse(resolutionStringSplit[1]));
                                     }
                                     else
                                     {
